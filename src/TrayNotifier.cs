@@ -6,19 +6,6 @@ using System.Reflection;
 
 namespace DaldeLia
 {
-    public enum TrayNotifierState
-    {
-        Unchanged,
-        Normal,
-        Error,
-        Notify,
-        Working,
-    }
-
-    public delegate void TrayIconLeftMouseClick(Object sender, MouseEventArgs args);
-
-    public delegate void TrayIconRightMouseClick(Object sender, MouseEventArgs args);
-
     public class TrayNotifier : IDisposable
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);

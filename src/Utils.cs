@@ -22,44 +22,7 @@ using System.Diagnostics;
 
 namespace DaldeLia
 {
-  public enum TelleVexFileFormat
-  {
-    AES_ONLY = 0,
-    AES_GZIP = 102,
-
-    AES_LZMA_1M = 1001,
-    AES_LZMA_2M = 1002,
-    AES_LZMA_4M = 1004,
-    AES_LZMA_8M = 1008,
-
-    AES_LZMA = AES_LZMA_8M
-  }
-
-  public enum SettingsSource
-  {
-    /// <summary>
-    /// load first (user if available, else install on Windows) , fallback ini
-    /// </summary>
-    FIRST,
-    /// <summary>
-    /// load user setting (under AppData), fallback ini
-    /// </summary>
-    USER,
-    /// <summary>
-    /// load install setting (under Program Files), fallback ini
-    /// </summary>
-    INSTALL,
-    /// <summary>
-    /// load from ini
-    /// </summary>
-    DEFAULT,
-    /// <summary>
-    /// currently not in use, only version info
-    /// </summary>
-    FACTORY
-  }
-
-  public static class Utils
+  public static partial class Utils
   {
     private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
@@ -411,7 +374,11 @@ namespace DaldeLia
         {
           return _AppBaseDirCache;
         }
+#if NETFRAMEWORK
+        string path = Assembly.GetEntryAssembly()?.Location;
+#else
         string path = Environment.ProcessPath;
+#endif
         if (!string.IsNullOrWhiteSpace(path))
         {
           _AppBaseDirCache = CutFromDir(Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(path), cutFromAppDir);
