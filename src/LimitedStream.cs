@@ -162,7 +162,7 @@ namespace DaldeLia
       if (maxBytes <= 0){ return; }
 
       // The rent size is the smaller of bufferSize and the remaining allowance. ArrayPool may hand
-      // back a larger array, so buffer.Length can exceed the requested size.
+      // back a larger array, so each read asks for no more than the bytes still allowed.
       var buffer = ArrayPool<byte>.Shared.Rent(bufferSize < maxBytes ? bufferSize : (int)maxBytes);
       try
       {
@@ -170,7 +170,7 @@ namespace DaldeLia
         // keeps it waiting until cancellation.
         while (_transferBytesLimit - totalBytes > 0)
         {
-          var bytesRead = await source.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
+          var bytesRead = await source.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, _transferBytesLimit - totalBytes)), cancellationToken).ConfigureAwait(false);
           // This is re-read after the read because ReadAsync has just added its bytes to the
           // counter.
           totalBytes = Interlocked.Read(ref _transferredBytes);

@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace DaldeLia.Tests
+{
+    public class LimitedStreamTests
+    {
+        private static MemoryStream Content()
+        {
+            var content = new MemoryStream(new byte[1000]);
+            content.Position = 100;
+            return content;
+        }
+
+        [Fact]
+        public async Task CopyToAsyncCopiesExactlyTheLimit()
+        {
+            var limited = new LimitedStream(Content(), true, 500, true, 10);
+            var destination = new MemoryStream();
+
+            await limited.CopyToAsync(destination);
+
+            Assert.Equal(500, destination.Length);
+            Assert.Equal(500, limited.TransferredBytes);
+        }
+
+        [Fact]
+        public void PositionLengthAndSeekStayInsideTheWindow()
+        {
+            var limited = new LimitedStream(Content(), true, 500, true, 10);
+
+            Assert.Equal(500, limited.Length);
+            Assert.Equal(0, limited.Position);
+            Assert.Equal(500, limited.Seek(800, SeekOrigin.Begin));
+            Assert.Equal(500, limited.Position);
+        }
+
+        [Fact]
+        public void ReadsAndWritesAreCounted()
+        {
+            var limited = new LimitedStream(Content(), true, 500, true, 10);
+
+            limited.Read(new byte[30], 0, 30);
+            limited.Write(new byte[20], 0, 20);
+            limited.ReadByte();
+
+            Assert.Equal(51, limited.TransferredBytes);
+            Assert.Equal(51, limited.Monitoring.TotalBytes);
+        }
+
+        [Fact]
+        public void LimitOrWaitOfZeroThrows()
+        {
+            Assert.Throws<ArgumentOutOfRangeException>(() => new LimitedStream(Content(), true, 0, true, 10));
+            Assert.Throws<ArgumentOutOfRangeException>(() => new LimitedStream(Content(), true, 500, true, 0));
+        }
+
+        [Fact]
+        public void DisposeClosesTheInnerStreamOnlyWhenAsked()
+        {
+            var kept = Content();
+            new LimitedStream(kept, false, 500, true, 10).Dispose();
+            Assert.True(kept.CanRead);
+
+            var closed = Content();
+            new LimitedStream(closed, true, 500, true, 10).Dispose();
+            Assert.False(closed.CanRead);
+        }
+    }
+}
