@@ -23,12 +23,13 @@ namespace DaldeLia.Tests
             var util = new XStreamUtil<Settings>();
             util.AddAlias(new XStreamAlias<Settings>("Settings"));
             util.AddConverter(new XStreamEnumConverter<SettingsSource>());
-            var saved = new Settings { Name = "mirror", Count = 42, Saved = new DateTime(2024, 5, 6, 7, 8, 9), Source = SettingsSource.INSTALL, Servers = new[] { "a", "b" } };
+            var saved = new Settings { Name = "mirror", Count = 42, Saved = new DateTime(2024, 5, 6, 7, 8, 9), Source = SettingsSource.INSTALL, Servers = new[] { "a", "b" }, Missing = null };
 
             util.Save(saved, file);
-            var loaded = new XStreamUtil<Settings>().Load(file);
+            var loaded = util.Load(file);
 
             Assert.StartsWith("<Settings>", File.ReadAllText(file));
+            Assert.DoesNotContain("Missing", File.ReadAllText(file));
             Assert.Equal("mirror", loaded.Name);
             Assert.Equal(42, loaded.Count);
             Assert.Equal(saved.Saved, loaded.Saved);
