@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using DaldeLia;
 
@@ -24,7 +25,7 @@ namespace Example
                 return 2;
             }
 
-            using (var tray = new TrayNotifier("DaldeLia example", null, null, false))
+            using (var tray = new TrayNotifier("DaldeLia example", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tellevex"), null, false))
             {
                 tray.UpdateInfo("Saving the servers", TrayNotifierState.Working, false);
 

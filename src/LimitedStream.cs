@@ -121,7 +121,7 @@ namespace DaldeLia
 
         case SeekOrigin.End:
           if ((Length + offset) < 0) throw new ArgumentException(nameof(offset));
-          return _content.Seek(Math.Min(offset, TransferBytesLimit - Length), origin) - _startPosition;
+          return _content.Seek(_startPosition + Math.Min(Length + offset, TransferBytesLimit), SeekOrigin.Begin) - _startPosition;
 
         default:
           throw new ArgumentException(nameof(origin));

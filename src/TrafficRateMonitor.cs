@@ -72,7 +72,7 @@ namespace DaldeLia
       }
       else
       {
-        var upTimeMillisAdjusted = UpTime.TotalSeconds -((outdatedStep + 1) * CurrentAvgStepMillis / 1000);
+        var upTimeMillisAdjusted = UpTime.TotalSeconds -((outdatedStep + 1) * CurrentAvgStepMillis / 1000.0);
         _currentRate = currentTotalSinceBegin / upTimeMillisAdjusted;        
       }
 

@@ -444,6 +444,7 @@ namespace DaldeLia
         "DebugNET9",
         "ReleaseNET9",
         "net10.0-windows",
+        "net10.0",
         "Debug64NET10",
         "Release64NET10",
         "DebugNET10",

@@ -35,6 +35,12 @@ namespace DaldeLia.Tests
             Assert.Equal(0, limited.Position);
             Assert.Equal(500, limited.Seek(800, SeekOrigin.Begin));
             Assert.Equal(500, limited.Position);
+            Assert.Equal(400, limited.Seek(-100, SeekOrigin.End));
+            Assert.Equal(400, limited.Position);
+            Assert.Equal(500, limited.Seek(50, SeekOrigin.End));
+
+            var shorter = new LimitedStream(new MemoryStream(new byte[300]), true, 500, true, 10);
+            Assert.Equal(200, shorter.Seek(-100, SeekOrigin.End));
         }
 
         [Fact]

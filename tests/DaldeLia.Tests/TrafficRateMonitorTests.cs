@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 
 namespace DaldeLia.Tests
@@ -32,6 +33,17 @@ namespace DaldeLia.Tests
 
             Assert.Equal(0, monitor.TotalRate);
             Assert.Equal(1000, monitor.TotalBytes);
+        }
+
+        [Fact]
+        public void CurrentRateAfterTheFirstWindowCountsOnlyTheLastWindow()
+        {
+            var monitor = new TrafficRateMonitor(false, 1000);
+            Thread.Sleep(1500);
+
+            monitor.CountTraffic(1000);
+
+            Assert.InRange(monitor.CurrentRate, 800, 1100);
         }
     }
 }
