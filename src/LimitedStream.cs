@@ -133,7 +133,11 @@ namespace DaldeLia
     });
 
     public override void CopyTo(Stream destination, int bufferSize) => MonitorAction(()=>{
-      _content.CopyTo(destination, bufferSize);
+      // Reads through this stream, so every byte is counted, and stops at the limit or at the end.
+      var buffer = new byte[bufferSize];
+      int read;
+      while (_transferBytesLimit - TransferredBytes > 0 && (read = Read(buffer, 0, (int)Math.Min(bufferSize, _transferBytesLimit - TransferredBytes))) > 0)
+        destination.Write(buffer, 0, read);
     });
 
     public override Task CopyToAsync(Stream destination, int bufferSize, CancellationToken cancellationToken)
@@ -192,7 +196,7 @@ namespace DaldeLia
 
     public override int ReadByte() => MonitorFunc(() => {
       var rslt = _content.ReadByte();
-      CountTraffic(1);
+      if (rslt >= 0) CountTraffic(1);
       return rslt;
     });
 
@@ -257,9 +261,10 @@ namespace DaldeLia
 
     public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => MonitorTask(() =>
         {
-          // The count is added only after the inner write task completes.
+          // The count is added only after the inner write task succeeds; its failure is rethrown.
           return _content.WriteAsync(buffer, offset, count, cancellationToken).ContinueWith((t) =>
             {
+              t.GetAwaiter().GetResult();
               CountTraffic(count);
             }, cancellationToken);
         }
@@ -269,6 +274,7 @@ namespace DaldeLia
     {
       return new ValueTask(_content.WriteAsync(buffer, cancellationToken).AsTask().ContinueWith((t) =>
         {
+          t.GetAwaiter().GetResult();
           CountTraffic(buffer.Length);
         }, cancellationToken));
     });
@@ -277,7 +283,9 @@ namespace DaldeLia
       return _content.BeginRead(buffer, offset, count, callback, state);
     }); 
     public override int EndRead(IAsyncResult asyncResult) => MonitorFunc(()=> {
-      return _content.EndRead(asyncResult);
+      var read = _content.EndRead(asyncResult);
+      CountTraffic(read);
+      return read;
     });
 
     public override IAsyncResult BeginWrite(byte[] buffer, int offset, int count, AsyncCallback? callback, object? state) => MonitorFunc(() => {

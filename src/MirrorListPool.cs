@@ -6,8 +6,8 @@ namespace DaldeLia
 {
     /// <summary>
     /// Process-wide cache of MirrorList instances, indexed twice: by database id and by content
-    /// key. Each dictionary is guarded by locking that dictionary itself, and no method here nests
-    /// the two locks.
+    /// key. Each dictionary is guarded by locking that dictionary itself. Where both are held,
+    /// _keypool is locked first.
     /// </summary>
     public static class MirrorListPool
     {
@@ -34,7 +34,12 @@ namespace DaldeLia
                     // lazily put objects with known key in pool
                     if (_keypool.Count < _idpool.Count)
                     {
-                        foreach (MirrorList mirrorList in _idpool.Values)
+                        MirrorList[] known;
+                        lock (_idpool)
+                        {
+                            known = _idpool.Values.ToArray();
+                        }
+                        foreach (MirrorList mirrorList in known)
                         {
                             long k = mirrorList.Key;
                             if (k != 0 && !_keypool.ContainsKey(k))

@@ -322,7 +322,9 @@ namespace DaldeLia
                 // for closing it.
                 if (disposing)
                 {
-                    // dispose managed state (managed objects).
+                    // dispose managed state (managed objects). A prefetch still waiting is
+                    // cancelled and waited for first, as only a completed task can be disposed.
+                    StopPrefetching();
                     _prefetchTask?.Dispose();
                     _prefetchCancel?.Dispose();
                 }

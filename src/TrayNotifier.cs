@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace DaldeLia
@@ -24,6 +25,7 @@ namespace DaldeLia
         private Icon mIconError;
         private Icon mIconNotify;
         private Icon mIconWorking;
+        private Icon mFallbackIcon;
 
         private bool _disposed = false;
 
@@ -85,7 +87,7 @@ namespace DaldeLia
             }
 
             //images
-            mIconNormal = fallbackIcon;
+            mIconNormal = mFallbackIcon = fallbackIcon;
 
             System.Drawing.Size dim = System.Windows.Forms.SystemInformation.SmallIconSize;
             String iconPath;
@@ -216,6 +218,9 @@ namespace DaldeLia
                     if (mTrayIcon != null)
                       mTrayIcon.Dispose();
                     mTrayIcon = null;
+                    // Icons loaded from files are released; the caller's fallback icon stays its own.
+                    foreach (Icon icon in new[] { mIconNormal, mIconError, mIconNotify, mIconWorking }.Distinct())
+                      if (icon != mFallbackIcon) icon?.Dispose();
                 }
             }
         }

@@ -217,7 +217,7 @@ namespace DaldeLia
       lock (symCipher)
       {
         symCipher.Init(true, aesParams);
-        byte[] realPwd = Encoding.ASCII.GetBytes("#" + password + "#");
+        byte[] realPwd = Encoding.UTF8.GetBytes("#" + password + "#");
         byte[] result = symCipher.DoFinal(realPwd);
 
         return "#" + BytesToHexStr(result) + "#"; //wrap around with #
@@ -236,7 +236,7 @@ namespace DaldeLia
       lock (symCipher)
       {
         symCipher.Init(false, aesParams);
-        string work = Encoding.ASCII.GetString(symCipher.DoFinal(HexStrToBytes(encrypted.Substring(1, encrypted.Length - 2))));
+        string work = Encoding.UTF8.GetString(symCipher.DoFinal(HexStrToBytes(encrypted.Substring(1, encrypted.Length - 2))));
         if (work.Length <= 2 || work[0] != '#' || work[work.Length - 1] != '#')
           throw new ArgumentException("Decryption failed", nameof(encrypted));
         else

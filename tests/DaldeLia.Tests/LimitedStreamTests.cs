@@ -15,7 +15,7 @@ namespace DaldeLia.Tests
         }
 
         [Fact]
-        public async Task CopyToAsyncCopiesExactlyTheLimit()
+        public async Task CopyToAndCopyToAsyncCopyExactlyTheLimit()
         {
             var limited = new LimitedStream(Content(), true, 500, true, 10);
             var destination = new MemoryStream();
@@ -24,6 +24,12 @@ namespace DaldeLia.Tests
 
             Assert.Equal(500, destination.Length);
             Assert.Equal(500, limited.TransferredBytes);
+
+            var synchronous = new LimitedStream(Content(), true, 500, true, 10);
+            var copied = new MemoryStream();
+            synchronous.CopyTo(copied);
+            Assert.Equal(500, copied.Length);
+            Assert.Equal(500, synchronous.TransferredBytes);
         }
 
         [Fact]
@@ -54,6 +60,16 @@ namespace DaldeLia.Tests
 
             Assert.Equal(51, limited.TransferredBytes);
             Assert.Equal(51, limited.Monitoring.TotalBytes);
+        }
+
+        [Fact]
+        public async Task FailedAsyncWritesThrowAndAreNotCounted()
+        {
+            var limited = new LimitedStream(new MemoryStream(new byte[10], false), true, 500, true, 10);
+
+            await Assert.ThrowsAsync<NotSupportedException>(() => limited.WriteAsync(new byte[3], 0, 3));
+            await Assert.ThrowsAsync<NotSupportedException>(() => limited.WriteAsync(new byte[3].AsMemory()).AsTask());
+            Assert.Equal(0, limited.TransferredBytes);
         }
 
         [Fact]

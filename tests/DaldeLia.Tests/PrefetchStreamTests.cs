@@ -47,6 +47,25 @@ namespace DaldeLia.Tests
         }
 
         [Fact]
+        public void DisposeBeforeAnyReadStopsPrefetching()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                    new PrefetchStream(client.GetStream(), new StringBuilder()).Dispose();
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void NullArgumentsThrow()
         {
             Assert.Throws<ArgumentNullException>(() => new PrefetchStream(null, new StringBuilder()));

@@ -20,6 +20,7 @@ namespace DaldeLia.Tests
 
             Assert.Matches("^#[0-9a-f]+#$", encrypted);
             Assert.Equal("s3cret!", Utils.DecryptPwd(encrypted));
+            Assert.Equal("Grüße", Utils.DecryptPwd(Utils.EncryptPwd("Grüße")));
             Assert.Throws<ArgumentException>(() => Utils.DecryptPwd(encrypted.Trim('#')));
         }
 
