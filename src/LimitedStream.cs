@@ -150,7 +150,7 @@ namespace DaldeLia
         if (!CanRead) return base.CopyToAsync(destination, bufferSize, cancellationToken);
         // This stream itself is passed as the source so that every read goes through the ReadAsync
         // override and is counted. The loop below depends on that count to end.
-        return CopyToAsync_(this, destination, bufferSize, cancellationToken);
+        return CopyToWithinLimitAsync(this, destination, bufferSize, cancellationToken);
       }
       finally
       {
@@ -158,7 +158,7 @@ namespace DaldeLia
       }
     }
 
-    private async Task CopyToAsync_(Stream source, Stream destination, int bufferSize, CancellationToken cancellationToken)
+    private async Task CopyToWithinLimitAsync(Stream source, Stream destination, int bufferSize, CancellationToken cancellationToken)
     { 
       // Bytes already moved before the copy count against the limit too.
       var totalBytes = Interlocked.Read(ref _transferredBytes);
@@ -298,7 +298,7 @@ namespace DaldeLia
 
     /// <summary>
     /// Interlocked keeps the 64-bit counter consistent when async continuations update it while
-    /// CopyToAsync_ reads it.
+    /// CopyToWithinLimitAsync reads it.
     /// </summary>
     private void CountTraffic(long count)
     {

@@ -17,9 +17,9 @@ namespace DaldeLia
         /// </summary>
         public MirrorList FindByKey(long key)
         {
-            var criteir = NHibernate.Criterion.DetachedCriteria.For<MirrorList>()
+            var criteria = NHibernate.Criterion.DetachedCriteria.For<MirrorList>()
                 .Add(NHibernate.Criterion.Restrictions.Eq("Key", key));
-            var items = GetItemsWithCriteria(criteir);
+            var items = GetItemsWithCriteria(criteria);
             if (items.Count == 0)
             {
                 return null;

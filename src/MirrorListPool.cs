@@ -53,16 +53,16 @@ namespace DaldeLia
                     {
                         // The lookup and the save run while _keypool is locked, so concurrent
                         // callers with the same items get one shared instance.
-                        MirrorList ds = MirrorListDAO.Instance.FindByKey(key);
-                        if (ds == null)
+                        MirrorList mirrorList = MirrorListDAO.Instance.FindByKey(key);
+                        if (mirrorList == null)
                         {
-                            MirrorListDAO.Instance.Save(ds = new MirrorList(key, items.ToArray()));
+                            MirrorListDAO.Instance.Save(mirrorList = new MirrorList(key, items.ToArray()));
                         }
                         // If saving assigns dbid, its setter calls RegisterObject, which may
                         // already add this key. The lock is reentrant on the same thread.
                         if (!_keypool.ContainsKey(key))
                         {
-                            _keypool.Add(key, ds);
+                            _keypool.Add(key, mirrorList);
                         }
                     }
                 }

@@ -53,9 +53,9 @@ namespace DaldeLia
       lock (((ICollection)CurrentAvgBuffer).SyncRoot)
       {
         //cleanup 
-        var obsolute= CurrentAvgBuffer.Keys.Where(k => k <= outdatedStep).ToArray();
-        log.Debug($"Removing outdated steps: {string.Join(", ", obsolute)}");
-        foreach (var s in obsolute)
+        var obsolete= CurrentAvgBuffer.Keys.Where(k => k <= outdatedStep).ToArray();
+        log.Debug($"Removing outdated steps: {string.Join(", ", obsolete)}");
+        foreach (var s in obsolete)
           CurrentAvgBuffer.Remove(s);
 
         currentTotalSinceBegin = CurrentAvgBuffer.Values.Sum();
@@ -72,8 +72,8 @@ namespace DaldeLia
       }
       else
       {
-        var upTimeMillisAdjusted = UpTime.TotalSeconds -((outdatedStep + 1) * CurrentAvgStepMillis / 1000.0);
-        _currentRate = currentTotalSinceBegin / upTimeMillisAdjusted;        
+        var upTimeSecondsAdjusted = UpTime.TotalSeconds -((outdatedStep + 1) * CurrentAvgStepMillis / 1000.0);
+        _currentRate = currentTotalSinceBegin / upTimeSecondsAdjusted;        
       }
 
       if (CountBefore)
