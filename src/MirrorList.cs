@@ -280,7 +280,7 @@ namespace DaldeLia
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return ((System.Collections.IEnumerable)Items).GetEnumerator();
+            return Items.GetEnumerator();
         }
 
         #endregion

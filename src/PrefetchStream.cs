@@ -79,10 +79,9 @@ namespace DaldeLia
                 // allocated only when something can be received.
                 int read = await stream.ReadAsync(zerobuffer, 0, 0, cancellationToken);
                 _buffer = new byte[_maxPrefetchLength];
-                int received = await stream.ReadAsync(_buffer, 0, _buffer.Length, cancellationToken);
                 // _readLen is set only after the read completes. Readers use it only after
                 // StopPrefetching has waited for this task.
-                _readLen = read = received;
+                _readLen = read = await stream.ReadAsync(_buffer, 0, _buffer.Length, cancellationToken);
                 log.DebugFormat("Prefetched {0} bytes", read);
 
                 // Runs on the prefetch task before it completes, so the header is complete by the

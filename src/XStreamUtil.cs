@@ -65,12 +65,10 @@ namespace DaldeLia
 
     public T Load(String filename)
     {
-      T obj;
       lock (this)
       {
-        obj = ExecuteWithCultureFallback(() => (T)XStream.FromXml(File.ReadAllText(filename, System.Text.Encoding.UTF8)));
+        return ExecuteWithCultureFallback(() => (T)XStream.FromXml(File.ReadAllText(filename, System.Text.Encoding.UTF8)));
       }
-      return obj;
     }
 
     public void Save(T data, String filename)
